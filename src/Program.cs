@@ -121,6 +121,7 @@ namespace CoreHost
         /// Passed as a class so the marshaller sends a pointer to it; the field order here is the
         /// native struct layout.
         /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
         private sealed class hostfxr_initialize_parameters
         {
             /// <summary>
