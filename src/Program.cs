@@ -153,8 +153,11 @@ namespace CoreHost
             hdt_get_function_pointer
         }
 
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate int hostfxr_initialize_for_dotnet_command_line_fn(int argc, [In, MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] argv, [In] hostfxr_initialize_parameters parameters, out IntPtr host_context_handle);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate int hostfxr_run_app_fn(IntPtr host_context_handle);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate int hostfxr_close_fn(IntPtr hostfxr_handle);
     }
 }
