@@ -81,7 +81,7 @@ namespace CoreHost
                 .OrderBy(version => version).LastOrDefault();
             if (largest_version == null)
                 throw new FileNotFoundException(".NET Runtime not installed. Download from https://dotnet.microsoft.com/download/dotnet");
-            var hostfxr_host_file = Path.Combine(parameters.dotnet_root, "host", "fxr", largest_version.ToString(), "hostfxr.dll");
+            var hostfxr_host_file = Path.Combine(fxr_host_dir, largest_version.ToString(), "hostfxr.dll");
             if (!File.Exists(hostfxr_host_file))
                 throw new FileNotFoundException("Missing host DLL", hostfxr_host_file);
 
