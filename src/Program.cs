@@ -109,10 +109,10 @@ namespace CoreHost
             // Close runs even when the app returned nonzero; only a close failure raises, and the
             // app's own exit code is returned otherwise.
             result = fn_run(ctxHandle);
-            var result2 = fn_close(ctxHandle);
+            var close_result = fn_close(ctxHandle);
 
-            if (result2 != 0)
-                throw new Exception("Error closing runtime after application '" + mainargs[0] + "'", Marshal.GetExceptionForHR(result2));
+            if (close_result != 0)
+                throw new Exception("Error closing runtime after application '" + mainargs[0] + "'", Marshal.GetExceptionForHR(close_result));
 
             return result;
         }
