@@ -34,7 +34,7 @@ namespace CoreHost
                 // Each nested exception is printed with its HRESULT so the whole cause chain is
                 // visible; the exit code comes from the innermost one.
                 for (var inner = exc; inner != null; inner = inner.InnerException)
-                    Console.Error.WriteLine(string.Format("{0} (0x{1:X})", inner.Message, Marshal.GetHRForException(inner)));
+                    Console.Error.WriteLine("{0} (0x{1:X})", inner.Message, Marshal.GetHRForException(inner));
                 return Marshal.GetHRForException(exc.GetBaseException());
             }
             finally
@@ -52,7 +52,7 @@ namespace CoreHost
             mainargs[0] = Path.ChangeExtension(mainargs[0], "dll");
             if (!File.Exists(mainargs[0]))
             {
-                mainargs[0] = Path.ChangeExtension(System.Reflection.Assembly.GetExecutingAssembly().Location, "dll");
+                mainargs[0] = Path.ChangeExtension(Assembly.GetExecutingAssembly().Location, "dll");
             }
             if (!File.Exists(mainargs[0]))
             {
